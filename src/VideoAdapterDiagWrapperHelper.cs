@@ -43,7 +43,7 @@ public class VideoAdapterDiagWrapperHelper : IVideoAdapterDiagWrapperHelper
         // ".*" is greedy, the group takes the second-to-last comma field: "a,b,c,d" gives "c".
         // Lines with fewer than two commas add nothing.
         var pattern = new Regex(".*,(.*),.*");
-        return pattern.Matches(_wrapper.GetConfiguration()).Select(m => m.Groups[1]?.Value).ToList();
+        return pattern.Matches(_wrapper.GetConfiguration()).Cast<Match>().Select(m => m.Groups[1]?.Value).ToList();
     }
 
     /// <summary>

@@ -678,6 +678,7 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
                                 await Task.Delay(TimeSpan.FromSeconds(1));
                                 testFinalResult = await _uiEngineInterfaceProxy.GetTestStatus();
                             } while (string.IsNullOrWhiteSpace(testFinalResult));
+                            _uiEngineInterfaceProxy.TestProgressChanged -= HandleProgressChanged;
                             _log.Debug($"VideoAdapterDiagnostic: <<<<**** testFinalResult: {testFinalResult} ****>>>>");
                             progressData.Duration = Timestamp.FromDateTimeOffset(DateTimeOffset.UtcNow) - progressData.StartTime;
                             progressData.Progress = 100;

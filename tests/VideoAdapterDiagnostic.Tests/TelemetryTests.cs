@@ -33,5 +33,17 @@ namespace Torritix.GalveVex.Plugins.Tests
             Assert.Equal((4294967296ul, 8589934592ul), (a.DedicatedVideoMemoryInBytes, a.SharedAdapterMemoryInBytes));
             Assert.Equal((0ul, 0ul), (b.DedicatedVideoMemoryInBytes, b.SharedAdapterMemoryInBytes));
         }
+
+        [Fact]
+        public void CollectData_LeavesOutAControllerWithoutDeviceId_AndIsEmptyOnAFailedQueryOrACancel()
+        {
+            var plugin = new VideoAdapterDiagnostic(new Agent());
+            new TestMachine();
+            Assert.Empty(plugin.CollectData(CancellationToken.None));
+
+            new TestMachine().Raw("Win32_VideoController.txt", "Name=No Id GPU\nPNPDeviceID=PCI\\VEN_0\n\n").Adapter("Kept GPU", @"PCI\VEN_1");
+            Assert.Equal(@"VideoAdapter_PCI\VEN_1", Assert.Single(plugin.CollectData(CancellationToken.None)).InstanceId);
+            Assert.Empty(plugin.CollectData(new CancellationToken(true)));
+        }
     }
 }

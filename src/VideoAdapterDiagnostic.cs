@@ -83,6 +83,10 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
         var pnpDeviceId = GetPnpDeviceId(itemId);
         base.IsSupportedDiagnosticType(diagnosticId, pnpDeviceId, diagnosticType);
         var testGroupNames = VideoAdapterDiagWrapper.GetTestGroupNames(pnpDeviceId);
+        if (testGroupNames is null)
+        {
+            return false;
+        }
 
         if (diagnosticId == new VideoAdapterDiagnosticResult().Metadata.GetDatatypeGuid())
         {

@@ -38,6 +38,7 @@ namespace Torritix.GalveVex.Plugins.Tests
             Assert.True(plugin.IsSupportedDiagnosticType(CudaId, Item(A), CudaDiagnosticType.Stress));
             Assert.False(plugin.IsSupportedDiagnosticType(CudaId, Item(D), CudaDiagnosticType.Stress));
             Assert.False(plugin.IsSupportedDiagnosticType(Guid.NewGuid(), Item(A), VideoAdapterDiagnosticType.Functional));
+            Assert.False(plugin.IsSupportedDiagnosticType(VideoId, Item(@"PCI\VEN_E"), VideoAdapterDiagnosticType.Functional));
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Torritix.GalveVex.Plugins
                 // enabled leaves rotation untouched.
                 bool getStatus = GetAutoRotationState(out rotationState);
                 // Read right after the call so the logged code belongs to GetAutoRotationState.
-                Int32 error = GetLastError();
+                Int32 error = Marshal.GetLastWin32Error();
                
                 _log.Debug($"GetAutoRotationState returns {getStatus} and current rotation state is {rotationState}. Last error code {error}");
                
@@ -93,7 +93,7 @@ namespace Torritix.GalveVex.Plugins
                     ToggleAutoRotation(true);
                     AR_STATE rotationState = AR_STATE.AR_REMOTESESSION;
                     bool getStatus = GetAutoRotationState(out rotationState);
-                    Int32 error = GetLastError();
+                    Int32 error = Marshal.GetLastWin32Error();
                     _log.Debug($"GetAutoRotationState returns {getStatus} and current rotation state is {rotationState}. Last error code {error}");
                 }
             }

@@ -358,7 +358,7 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
         {
             // Cancelling the token also sets the wrapper's cancel flag, so the running native test
             // can stop, not just this task.
-            cancellationToken.Register(() =>
+            using var cancelRegistration = cancellationToken.Register(() =>
             {
                 VideoAdapterDiagWrapper.SetCancelFlag(true);
             });
@@ -606,7 +606,7 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
 
         return await Task.Run(async () =>
             {
-                cancellationToken.Register(() =>
+                using var cancelRegistration = cancellationToken.Register(() =>
                 {
                     VideoAdapterDiagWrapper.SetCancelFlag(true);
                 });
@@ -713,7 +713,7 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
                         else
                         {
                             //No valid device
-                            progressData.Result = ResultType.Pass;
+                            progressData.Result = ResultType.NoDeviceFound;
                             progressData.ResultKey = GetMappedResultKey(progressData.Result);
 
                             //Update progress
@@ -795,6 +795,6 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
     {
         var testGroupNames = VideoAdapterDiagWrapper.GetTestGroupNames(id);
         // A missing group list means no CUDA support.
-        return testGroupNames != null && (testGroupNames.Contains(CudaFunctionalName) || testGroupNames.Contains(CudaStressName));
+        return testGroupNames != null && (testGroupNames.Contains(CudaFunctionalName, StringComparer.OrdinalIgnoreCase) || testGroupNames.Contains(CudaStressName, StringComparer.OrdinalIgnoreCase));
     }
 }

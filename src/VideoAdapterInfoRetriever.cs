@@ -342,7 +342,7 @@ namespace Torritix.GalveVex.Plugins
                     Monochrome = m.GetValueOrDefault("Monochrome", false),
                     DeviceInstanceId = myDevice,
                     Status = m.GetValueOrDefault("Status", string.Empty),
-                    VideoArchitecture = ArchitectureDict.TryGetValue(m.GetValueOrDefault("VideoArchitecture", default(uint)), out VideoAdapterDeviceInfo.Types.VideoArchitectureType videoArchitecture) ? videoArchitecture : VideoAdapterDeviceInfo.Types.VideoArchitectureType.EGAColorGraphicsAdapter,
+                    VideoArchitecture = ArchitectureDict.TryGetValue(m.GetValueOrDefault("VideoArchitecture", default(uint)), out VideoAdapterDeviceInfo.Types.VideoArchitectureType videoArchitecture) ? videoArchitecture : VideoAdapterDeviceInfo.Types.VideoArchitectureType.UnknownVideoArchitecture,
                     VideoMemoryType = MemoryTypeDict.TryGetValue(m.GetValueOrDefault("VideoMemoryType", default(uint)), out VideoAdapterDeviceInfo.Types.VideoMemoryModuleType memoryType) ? memoryType : VideoAdapterDeviceInfo.Types.VideoMemoryModuleType.DRAM,
                     VideoModeDescription = m.GetValueOrDefault("VideoModeDescription", string.Empty),
                     VideoProcessor = m.GetValueOrDefault("VideoProcessor", string.Empty),

@@ -1,6 +1,8 @@
 /* Stand-in for the user32 and kernel32 calls of Taskbar.cs and AutoRotationOff.cs: a taskbar window
    that can be hidden and shown, and the screen's auto-rotation state. Built into libwin32.so; the
-   plug-in's dll.config maps user32.dll and kernel32.dll to it. BOOL is int. */
+   plug-in's dll.config maps user32.dll and kernel32.dll to it. BOOL is int. The last error is errno,
+   which Mono saves after each SetLastError call for Marshal.GetLastWin32Error. */
+#include <errno.h>
 #include <string.h>
 
 #define TASKBAR_HANDLE 0x10010
@@ -8,7 +10,7 @@
 #define AR_DISABLED 1
 #define ERROR_INVALID_WINDOW_HANDLE 1400
 
-static int last_error;
+#define last_error errno
 static int taskbar_visible = 1;
 static unsigned int rotation_state = AR_ENABLED;
 

@@ -24,5 +24,16 @@ namespace Torritix.GalveVex.Plugins.Tests
             Assert.Equal(ResultType.NoDeviceFound, noCuda.Result);
             Assert.Equal(2, agent.Manager.UIEngineTerminations);
         }
+
+        [Fact]
+        public void ACudaDeviceWithNoSubtestOfTheType_IsNotReportedAsPassed()
+        {
+            Sample();
+            var arguments = new CudaDiagnosticArguments(CudaDiagnosticType.Stress) { UiEngineInterfaceProxy = new uiEngineServerInterfaces() };
+
+            var result = Assert.Single(new TestAgent().Run<CudaDiagnosticResult>(arguments, default, D));
+
+            Assert.Equal(("NoDeviceFound", false), (result.Data.OverallResult.ResultString, result.Data.OverallResult.Result));
+        }
     }
 }

@@ -25,7 +25,7 @@ namespace Torritix.GalveVex.Plugins.Tests
             var b = JsonParser.Default.Parse<VideoAdapterDeviceInfo>(records[1].Data);
             Assert.Equal((VideoAvailability.Running, VideoConfigManagerErrorCode.WorkingCorrectly, VideoScanMode.NonInterlaced, VideoArchitectureType.MDA, VideoMemoryModuleType.SRAM),
                 (a.Availability, a.ConfigManagerErrorCode, a.CurrentScanMode, a.VideoArchitecture, a.VideoMemoryType));
-            Assert.Equal((VideoAvailability.Unknown, VideoConfigManagerErrorCode.DriversNotInstalled, VideoScanMode.Unknown, VideoArchitectureType.EGAColorGraphicsAdapter, VideoMemoryModuleType.DRAM),
+            Assert.Equal((VideoAvailability.Unknown, VideoConfigManagerErrorCode.DriversNotInstalled, VideoScanMode.Unknown, VideoArchitectureType.UnknownVideoArchitecture, VideoMemoryModuleType.DRAM),
                 (b.Availability, b.ConfigManagerErrorCode, b.CurrentScanMode, b.VideoArchitecture, b.VideoMemoryType));
             Assert.Equal("2024-01-15T09:30:00Z", a.DriverDate.ToString().Trim('"'));
             Assert.Equal(1073741824u, a.AdapterRAMInBytes);

@@ -362,9 +362,9 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
             {
                 VideoAdapterDiagWrapper.SetCancelFlag(true);
             });
-            var _taskBarHandler = new Taskbar();
+            var taskbar = new Taskbar();
             var pnpDeviceId = GetPnpDeviceId(itemId);
-            var autoRotationTask = new AutoRotationOff(_log);
+            var autoRotation = new AutoRotationOff(_log);
             try
             {
                 //Using below if checkcondition to avoid FindBugs ERROR - NP_ALWAYS_NULL
@@ -430,8 +430,8 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
                         {
                             // SingleOrDefault throws if two requested subtests share a key. That
                             // exception ends this device with an Error result.
-                            var subTest = arguments.SubTests?.SingleOrDefault(x => x.Key == subtest.DiagTestKey);
-                            subTest?.Parameters?.ForEach(parameter =>
+                            var requestedSubTest = arguments.SubTests?.SingleOrDefault(x => x.Key == subtest.DiagTestKey);
+                            requestedSubTest?.Parameters?.ForEach(parameter =>
                             {
                                 _log.Debug($"SubTest Parameter {parameter.Name}: {parameter.Value}");
                                 subTestParams.Add(new SubTestParam
@@ -567,8 +567,8 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
 
                 // The taskbar is shown again and screen rotation is restored whichever way the
                 // test ends.
-                _taskBarHandler.Show();
-                autoRotationTask.RestoreRotation();
+                taskbar.Show();
+                autoRotation.RestoreRotation();
             }
             return result;
         }

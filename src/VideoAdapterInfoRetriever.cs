@@ -190,33 +190,33 @@ namespace Torritix.GalveVex.Plugins
             try
             {
                 // get the display memory infomation through the registry.
-                using (RegistryKey direct_x_display_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\DirectX\"))
+                using (RegistryKey directXKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\DirectX\"))
                 {
-                    int num = 0;
+                    int index = 0;
                     // Walks the DirectX subkeys by index until a subkey whose Description equals
                     // the WMI adapter name is found; both sizes stay 0 when no subkey matches, so
                     // an unmatched adapter reports zero memory rather than failing.
-                    while (num != direct_x_display_key.SubKeyCount)
+                    while (index != directXKey.SubKeyCount)
                     {
-                        using (RegistryKey regKey2 = direct_x_display_key.OpenSubKey(direct_x_display_key.GetSubKeyNames()[num]))
+                        using (RegistryKey adapterKey = directXKey.OpenSubKey(directXKey.GetSubKeyNames()[index]))
                         {
                             // Subkeys without a Description are skipped rather than compared,
                             // since calling ToString on a missing value would throw and end the
                             // whole search.
-                            if (regKey2.GetValue("Description") != null && deviceName == regKey2.GetValue("Description").ToString())
+                            if (adapterKey.GetValue("Description") != null && deviceName == adapterKey.GetValue("Description").ToString())
                             {
                                 // Both values are parsed as text into ulong; a missing value or
                                 // non-numeric text throws and the catch below returns whatever was
                                 // set so far, which can leave dedicated memory filled and shared
                                 // memory at 0.
-                                dedicatedMemory = ulong.Parse(regKey2.GetValue("DedicatedVideoMemory").ToString());
-                                shareMemory = ulong.Parse(regKey2.GetValue("SharedSystemMemory").ToString());
+                                dedicatedMemory = ulong.Parse(adapterKey.GetValue("DedicatedVideoMemory").ToString());
+                                shareMemory = ulong.Parse(adapterKey.GetValue("SharedSystemMemory").ToString());
                                 break;
                             }
 
                             // The index only advances on a non-match; the break above leaves the
                             // loop on a match, so the counter never passes SubKeyCount.
-                            num++;
+                            index++;
                         }
                     }
                 }
@@ -292,11 +292,11 @@ namespace Torritix.GalveVex.Plugins
                 string deviceName = m.GetValueOrDefault("Name", string.Empty);
 
                 // Get the instanceId from DeviceInstanceId or PnpDeviceInstanceId.
-                string myDevice = m.GetValueOrDefault("DeviceInstanceId", string.Empty);
+                string deviceInstanceId = m.GetValueOrDefault("DeviceInstanceId", string.Empty);
                 // DeviceInstanceId is preferred; PNPDeviceId is used only when the first is null,
                 // empty or whitespace. If both are empty the instance ID becomes just
                 // "VideoAdapter_".
-                myDevice = !string.IsNullOrWhiteSpace(myDevice) ? myDevice : m.GetValueOrDefault("PNPDeviceId", string.Empty);
+                deviceInstanceId = !string.IsNullOrWhiteSpace(deviceInstanceId) ? deviceInstanceId : m.GetValueOrDefault("PNPDeviceId", string.Empty);
 
                 // Driver data and memory sizes are looked up by the WMI Name, so both lookups
                 // depend on that name matching the device enumeration and the DirectX Description
@@ -307,7 +307,7 @@ namespace Torritix.GalveVex.Plugins
 
                 VideoAdapterInfoEx videoAdapterInfoEx = new VideoAdapterInfoEx()
                 {
-                    InstanceId = "VideoAdapter_" + myDevice,
+                    InstanceId = "VideoAdapter_" + deviceInstanceId,
                     CollectionTime = DateTimeOffset.UtcNow,
                 };
 
@@ -320,9 +320,9 @@ namespace Torritix.GalveVex.Plugins
                     AdapterCompatibility = m.GetValueOrDefault("AdapterCompatibility", string.Empty),
                     AdapterDACType = m.GetValueOrDefault("AdapterDACType", string.Empty),
                     AdapterRAMInBytes = m.GetValueOrDefault("AdapterRAM", default(uint)),
-                    Availability = AvailabilitiesDict.TryGetValue(m.GetValueOrDefault("Availability", default(uint)), out VideoAdapterDeviceInfo.Types.VideoAvailability availability1) ? availability1 : VideoAdapterDeviceInfo.Types.VideoAvailability.Unknown,
+                    Availability = AvailabilitiesDict.TryGetValue(m.GetValueOrDefault("Availability", default(uint)), out VideoAdapterDeviceInfo.Types.VideoAvailability availability) ? availability : VideoAdapterDeviceInfo.Types.VideoAvailability.Unknown,
                     Name = m.GetValueOrDefault("Caption", string.Empty),
-                    ConfigManagerErrorCode = ErrorDict.TryGetValue(m.GetValueOrDefault("ConfigManagerErrorCode", default(uint)), out VideoAdapterDeviceInfo.Types.VideoConfigManagerErrorCode configManagerErrorCode1) ? configManagerErrorCode1 : VideoAdapterDeviceInfo.Types.VideoConfigManagerErrorCode.Unknown,
+                    ConfigManagerErrorCode = ErrorDict.TryGetValue(m.GetValueOrDefault("ConfigManagerErrorCode", default(uint)), out VideoAdapterDeviceInfo.Types.VideoConfigManagerErrorCode configManagerErrorCode) ? configManagerErrorCode : VideoAdapterDeviceInfo.Types.VideoConfigManagerErrorCode.Unknown,
                     CurrentBitsPerPixel = m.GetValueOrDefault("CurrentBitsPerPixel", default(uint)),
                     CurrentRefreshRateInHertz = m.GetValueOrDefault("CurrentRefreshRate", default(uint)),
                     CurrentHorizontalResolutionInPixels = m.GetValueOrDefault("CurrentHorizontalResolution", default(uint)),
@@ -340,7 +340,7 @@ namespace Torritix.GalveVex.Plugins
                     MaxRefreshRateInHertz = m.GetValueOrDefault("MaxRefreshRate", default(uint)),
                     MinRefreshRateInHertz = m.GetValueOrDefault("MinRefreshRate", default(uint)),
                     Monochrome = m.GetValueOrDefault("Monochrome", false),
-                    DeviceInstanceId = myDevice,
+                    DeviceInstanceId = deviceInstanceId,
                     Status = m.GetValueOrDefault("Status", string.Empty),
                     VideoArchitecture = ArchitectureDict.TryGetValue(m.GetValueOrDefault("VideoArchitecture", default(uint)), out VideoAdapterDeviceInfo.Types.VideoArchitectureType videoArchitecture) ? videoArchitecture : VideoAdapterDeviceInfo.Types.VideoArchitectureType.UnknownVideoArchitecture,
                     VideoMemoryType = MemoryTypeDict.TryGetValue(m.GetValueOrDefault("VideoMemoryType", default(uint)), out VideoAdapterDeviceInfo.Types.VideoMemoryModuleType memoryType) ? memoryType : VideoAdapterDeviceInfo.Types.VideoMemoryModuleType.DRAM,

@@ -34,13 +34,13 @@ namespace Torritix.GalveVex.Plugins
       /// </summary>
       public DIAGNOSTIC_INFO CanSubTestRun(string subTestKey, ProgressUpdate progressData)
       {
-         DIAGNOSTIC_INFO val;
+         DIAGNOSTIC_INFO diagnosticInfo;
 
          // A supported key returns its info and records nothing, so the caller runs the sub test
          // itself.
-         if (_supportedDiagnostics.TryGetValue(subTestKey, out val))
+         if (_supportedDiagnostics.TryGetValue(subTestKey, out diagnosticInfo))
          {
-            return val;
+            return diagnosticInfo;
          }
 
          //load the sub action not supported result.
@@ -54,11 +54,11 @@ namespace Torritix.GalveVex.Plugins
          progressData.Progress = 100;
 
          //Get the main info from the full diagnostic list.
-         if (_mainDiagList.TryGetValue(subTestKey, out val))
+         if (_mainDiagList.TryGetValue(subTestKey, out diagnosticInfo))
          {
-            progressData.TestName = val.DiagTestName;
-            progressData.StatusCode = val.DiagId;
-            progressData.REKey = val.REKey;
+            progressData.TestName = diagnosticInfo.DiagTestName;
+            progressData.StatusCode = diagnosticInfo.DiagId;
+            progressData.REKey = diagnosticInfo.REKey;
             _plugin?.SendNotSupportedProgressUpdate(_progress, progressData.TestName, subTestKey, message, mappedResult);
             return null;
          }

@@ -56,10 +56,9 @@ namespace Torritix.GalveVex.Plugins
                 _log = log;
 
                 // Get the current status
-                AR_STATE rotationState = AR_STATE.AR_REMOTESESSION;
                 // The state is trusted only when the call returns true; any flag other than
                 // enabled leaves rotation untouched.
-                bool getStatus = GetAutoRotationState(out rotationState);
+                bool getStatus = GetAutoRotationState(out AR_STATE rotationState);
                 // Read right after the call so the logged code belongs to GetAutoRotationState.
                 Int32 error = Marshal.GetLastWin32Error();
                
@@ -91,8 +90,7 @@ namespace Torritix.GalveVex.Plugins
                     // The result is not checked; the state is queried and logged afterwards
                     // instead.
                     ToggleAutoRotation(true);
-                    AR_STATE rotationState = AR_STATE.AR_REMOTESESSION;
-                    bool getStatus = GetAutoRotationState(out rotationState);
+                    bool getStatus = GetAutoRotationState(out AR_STATE rotationState);
                     Int32 error = Marshal.GetLastWin32Error();
                     _log.Debug($"GetAutoRotationState returns {getStatus} and current rotation state is {rotationState}. Last error code {error}");
                 }

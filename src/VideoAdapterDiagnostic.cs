@@ -371,8 +371,7 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
                 progress?.Report(progressData.Clone());
                 _log.Debug($"{nameof(VideoAdapterDiagnostic)}: Starting execution of {nameof(RunVideoTestAsync)}: {progressData.OverallProgress}% done");
 
-                var typeAndTestKey = GenerateTypeAndTestKey(diagnosticType);
-                var testTypeName = typeAndTestKey.Item1;
+                var testTypeName = GenerateTypeAndTestKey(diagnosticType).Item1;
                 var executedSubTestStatus = new List<string>();
                 if (_uiEngineInterfaceProxy is not null)
                 {
@@ -458,7 +457,7 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
                         // stop short of 100. With 3 subtests, 100 / 3 is 33 and the third one
                         // gives 99. That is why the completion flag and the finally block force
                         // 100 on the last device.
-                        var subTestProgress = new int?((subTestNum) * (100 / testsToRun.Count()));
+                        var subTestProgress = subTestNum * (100 / testsToRun.Count());
                         // Each device adds its share on top of what earlier devices reported. With
                         // 2 devices and 3 subtests each, device 1 ends at 0 + 99 / 2 = 49 and
                         // device 2 at 49 + 49 = 98.
@@ -478,7 +477,6 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
                         progressData.Result = GetMappedResultType(testFinalResult);
                         progressData.ResultKey = testFinalResult;
                         progress?.Report(progressData.Clone());
-                        testFinalResult = null;
                     }
                     //Update overall progress of multiple video device
                     lastOverallProgressReported = progressData.OverallProgress;
@@ -503,7 +501,6 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
                         (result.OverallResult.ResultString, bool status) = EvaluateOverallResult([progressData.ResultKey]);
                         result.OverallResult.Result = status;
                     }
-                    testsToRun = null;
                 }
                 else
                 {
@@ -511,7 +508,6 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
                     // through the catch below.
                     throw new Exception("Cannot connect to UIEngine");
                 }
-                executedSubTestStatus = null;
             }
             catch (OperationCanceledException ex) when (ex.CancellationToken == cancellationToken)
             {
@@ -579,7 +575,7 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
     {
         var result = new CudaDiagnosticResult
         {
-            DiagnosticType = (CudaDiagnosticType)arguments.GetDiagnosticType(),
+            DiagnosticType = arguments.GetDiagnosticType(),
             OverallResult = new DiagnosticResult
             {
                 Iteration = 1,
@@ -617,8 +613,7 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
                     progress?.Report(progressData.Clone());
                     _log.Debug($"{nameof(VideoAdapterDiagnostic)}: Starting execution of {nameof(RunCudaTestAsync)}: {progressData.OverallProgress}% done");
 
-                    var typeAndTestKey = GenerateTypeAndTestKey(result.DiagnosticType);
-                    var testTypeName = typeAndTestKey.Item1;
+                    var testTypeName = GenerateTypeAndTestKey(result.DiagnosticType).Item1;
                     var executedSubTestStatus = new List<string>();
                     if (_uiEngineInterfaceProxy is not null)
                     {
@@ -688,7 +683,7 @@ public class VideoAdapterDiagnostic : BaseDiagnosticPlugin
                             progressData.Progress = 100;
                             // This is CUDA progress for this device alone, not scaled by device
                             // count. With 3 tests it reaches 99, not 100.
-                            progressData.OverallProgress = (testNum) * (100 / testsToRun.Count);
+                            progressData.OverallProgress = testNum * (100 / testsToRun.Count);
                             if (testNum == testsToRun.Count)
                             {
                                 if (deviceIndex >= totalDeviceCount &&

@@ -23,8 +23,8 @@ namespace Torritix.GalveVex.Plugins
          this._plugin = plugin;
          // ToDictionary throws if two entries share a DiagTestKey, so each list must hold unique
          // keys; a null key also throws.
-         _supportedDiagnostics = supported.ToDictionary<DIAGNOSTIC_INFO, string, DIAGNOSTIC_INFO>(x => x.DiagTestKey, x=>x);
-         _mainDiagList = main.ToDictionary<DIAGNOSTIC_INFO, string, DIAGNOSTIC_INFO>(x => x.DiagTestKey, x => x);
+         _supportedDiagnostics = supported.ToDictionary(x => x.DiagTestKey);
+         _mainDiagList = main.ToDictionary(x => x.DiagTestKey);
          _progress = progress;
          _subTestStatusList = subTestStatusList;
       }

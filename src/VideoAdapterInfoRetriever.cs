@@ -312,8 +312,8 @@ namespace Torritix.GalveVex.Plugins
                 };
 
                 // Every enum lookup below falls back when the WMI code is missing or absent from
-                // its table; for example an Availability of 0 or 22 becomes Unknown. Architecture
-                // falls back to EGA and memory type to DRAM rather than to an unknown value, and
+                // its table; for example an Availability of 0 or 22 becomes Unknown. Memory type
+                // falls back to DRAM rather than to an unknown value, which its enum lacks, and
                 // ConfigManagerErrorCode 32 is not in its table, so it reports Unknown.
                 VideoAdapterDeviceInfo videoAdapterDevice = new VideoAdapterDeviceInfo
                 {
